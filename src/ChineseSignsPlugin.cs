@@ -186,6 +186,9 @@ namespace H3VRChineseSigns
                 tex.anisoLevel = orig.anisoLevel;
                 // Uploads the pixels without recomputing mipmaps and keeps the texture readable.
                 tex.Apply(false, false);
+                // Copies of originals destroyed since, as by a scene unload, are freed and dropped.
+                foreach (var dead in new List<Texture2D>(_repl.Keys))
+                    if (dead == null) { Destroy(_repl[dead]); _repl.Remove(dead); }
                 _repl[orig] = tex;
                 Debug.Log("[H3VR_ChineseSigns] created replacement for " + orig.name + " (" + tex.width + "x" + tex.height + ")");
                 return tex;

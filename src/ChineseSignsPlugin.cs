@@ -52,9 +52,9 @@ namespace H3VRChineseSigns
                     // maps "sign_a" to "sign_a_zh.png". The split is at the first bar, and a line
                     // with no bar or a leading bar is ignored.
                     if (line.Length == 0 || line.StartsWith("#")) continue;
-                    var parts = line.IndexOf('|');
-                    if (parts <= 0) continue;
-                    _map[line.Substring(0, parts).Trim()] = line.Substring(parts + 1).Trim();
+                    var bar = line.IndexOf('|');
+                    if (bar <= 0) continue;
+                    _map[line.Substring(0, bar).Trim()] = line.Substring(bar + 1).Trim();
                 }
             }
             Debug.Log("[H3VR_ChineseSigns] loaded " + _map.Count + " texture mappings");

@@ -90,7 +90,7 @@ namespace H3VRChineseSigns
                 return;
 
             var renderers = Resources.FindObjectsOfTypeAll<Renderer>();
-            int scanned = 0, replaced = 0;
+            int matched = 0, replaced = 0;
 
             if (renderers != null)
             {
@@ -111,7 +111,7 @@ namespace H3VRChineseSigns
                         // matches a key and later passes skip that material.
                         if (tex == null || !_map.ContainsKey(tex.name))
                             continue;
-                        scanned++;
+                        matched++;
 
                         var repl = GetReplacement(tex);
                         if (repl != null)
@@ -135,7 +135,7 @@ namespace H3VRChineseSigns
                     if (m == null) continue;
                     var tex = m.mainTexture as Texture2D;
                     if (tex == null || !_map.ContainsKey(tex.name)) continue;
-                    scanned++;
+                    matched++;
                     var repl = GetReplacement(tex);
                     if (repl != null)
                     {
@@ -147,7 +147,7 @@ namespace H3VRChineseSigns
             }
             if (logScan)
                 Debug.Log("[H3VR_ChineseSigns] scan: " + (renderers == null ? 0 : renderers.Length)
-                    + " renderers, matched=" + scanned + ", replaced=" + replaced + ", cached=" + _repl.Count);
+                    + " renderers, matched=" + matched + ", replaced=" + replaced + ", cached=" + _repl.Count);
         }
 
         /// <summary>

@@ -126,12 +126,12 @@ namespace H3VRChineseSigns
 
             // This second sweep reaches materials not on any renderer. Materials swapped in the
             // first sweep fail the name check here, so they are not counted twice.
-            var mats2 = Resources.FindObjectsOfTypeAll<Material>();
-            if (mats2 != null)
+            var allMats = Resources.FindObjectsOfTypeAll<Material>();
+            if (allMats != null)
             {
-                for (int i = 0; i < mats2.Length; i++)
+                for (int i = 0; i < allMats.Length; i++)
                 {
-                    var m = mats2[i];
+                    var m = allMats[i];
                     if (m == null) continue;
                     var tex = m.mainTexture as Texture2D;
                     if (tex == null || !_map.ContainsKey(tex.name)) continue;
